@@ -37,6 +37,7 @@ namespace Example
             GameObject host = new GameObject("BepInEx_Manager");
             BetterManPlugin plugin = host.AddComponent<BetterManPlugin>();
             Console.WriteLine("Config file: " + plugin.Config.ConfigFilePath);
+            Localization.instance.SetLanguage("English"); // the game sets up its language once the mods are loaded
 
             if (args.Length > 1)
             {

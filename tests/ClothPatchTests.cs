@@ -9,11 +9,7 @@ namespace BetterMan.Tests
 {
     public class ClothPatchTests : IDisposable
     {
-        public void Dispose()
-        {
-            if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
-            Host.Stop();
-        }
+        public void Dispose() => Host.Stop();
 
         private static int CapeColliders(VisEquipment wearer)
         {

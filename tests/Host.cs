@@ -37,6 +37,7 @@ namespace BetterMan.Tests
         // Harmony patches once per process, so the next start may patch again.
         internal static void Stop()
         {
+            if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
             if (_plugin != null) UnityEngine.Object.Destroy(_plugin.gameObject);
             _plugin = null;
             new Harmony("IxriNor.BetterMan").UnpatchAll("IxriNor.BetterMan");

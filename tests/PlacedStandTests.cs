@@ -9,11 +9,7 @@ namespace BetterMan.Tests
 {
     public class PlacedStandTests : IDisposable
     {
-        public void Dispose()
-        {
-            if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
-            Host.Stop();
-        }
+        public void Dispose() => Host.Stop();
 
         private static VisEquipment PlaceSkinStand(string config)
         {

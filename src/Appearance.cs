@@ -93,7 +93,7 @@ namespace BetterMan
                 Material material = body.sharedMaterial;
                 if (material != null) ResolveProperties(material);
 
-                BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                BetterManPlugin.BetterManLogger.LogDebug(
                     prefabName + ": body shader '" + material?.shader?.name +
                     "' - skin colour property " + (_skinProperty >= 0 ? "found" : "NOT FOUND") +
                     ", hair colour property " + (_hairProperty >= 0 ? "found" : "NOT FOUND") + ".");
@@ -172,7 +172,7 @@ namespace BetterMan
 
             if (target.m_hairPrefabCount > 0 || target.m_beardPrefabCount > 0)
             {
-                BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                BetterManPlugin.BetterManLogger.LogDebug(
                     label + ": copied the hair wiring - prefix '" + target.m_hairPrefabPrefix + "' " +
                     "count " + target.m_hairPrefabCount + ", beard prefix '" + target.m_beardPrefabPrefix + "' " +
                     "count " + target.m_beardPrefabCount + ".");
@@ -183,7 +183,7 @@ namespace BetterMan
             if (!_reportedNoHair)
             {
                 _reportedNoHair = true;
-                BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                BetterManPlugin.BetterManLogger.LogDebug(
                     label + ": no hair prefab list to copy (the stands, the Player prefab and the " +
                     "live character all have an empty one). Hair styles are not available; skin and " +
                     "hair colours are.");
@@ -217,7 +217,7 @@ namespace BetterMan
                 if (!_reportedApplied)
                 {
                     _reportedApplied = true;
-                    BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                    BetterManPlugin.BetterManLogger.LogDebug(
                         "applied the configured skin tone (" + (overridden ? BetterManPlugin.SkinTone.Value : "default") + ").");
                 }
                 return true;
@@ -252,7 +252,7 @@ namespace BetterMan
                 }
 
                 material.SetColor(_skinProperty, ToColour(tone));
-                BetterMan.BetterManPlugin.BetterManLogger.LogDebug(prefabName + ": body material tinted to skin tone '" + BetterManPlugin.SkinTone.Value + "'.");
+                BetterManPlugin.BetterManLogger.LogDebug(prefabName + ": body material tinted to skin tone '" + BetterManPlugin.SkinTone.Value + "'.");
             }
             catch (Exception ex)
             {
@@ -276,7 +276,7 @@ namespace BetterMan
                 VisEquipment standVis = stand.GetComponentInChildren<VisEquipment>();
                 if (playerVis == null || standVis == null)
                 {
-                    BetterMan.BetterManPlugin.BetterManLogger.LogWarning(stand.name + ": could not match the player's look - no VisEquipment to read or write.");
+                    BetterManPlugin.BetterManLogger.LogWarning(stand.name + ": could not match the player's look - no VisEquipment to read or write.");
                     return true;
                 }
 
@@ -307,7 +307,7 @@ namespace BetterMan
                 if (!_reportedApplied)
                 {
                     _reportedApplied = true;
-                    BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                    BetterManPlugin.BetterManLogger.LogDebug(
                         "matched '" + local.GetPlayerName() + "' - skin " + playerVis.m_skinColor +
                         ", hair " + playerVis.m_hairColor + ", hair/beard: " + hairResult + ".");
                 }
@@ -338,7 +338,7 @@ namespace BetterMan
             }
             catch (Exception ex)
             {
-                BetterMan.BetterManPlugin.BetterManLogger.LogWarning("Could not refresh the stand's visuals: " + ex.Message);
+                BetterManPlugin.BetterManLogger.LogWarning("Could not refresh the stand's visuals: " + ex.Message);
             }
 
             return "hair " + hair + ", beard " + beard;
@@ -356,18 +356,18 @@ namespace BetterMan
                 ZNetScene scene = ZNetScene.instance;
                 if (scene == null)
                 {
-                    BetterMan.BetterManPlugin.BetterManLogger.LogDebug("hair prefab '" + name + "': no ZNetScene loaded yet to look it up in.");
+                    BetterManPlugin.BetterManLogger.LogDebug("hair prefab '" + name + "': no ZNetScene loaded yet to look it up in.");
                     return;
                 }
 
                 GameObject found = scene.GetPrefab(name);
-                BetterMan.BetterManPlugin.BetterManLogger.LogDebug(
+                BetterManPlugin.BetterManLogger.LogDebug(
                     "hair prefab '" + name + "' in ZNetScene: " + (found != null ? "found" : "NOT FOUND") +
                     (found != null ? " (components: " + DescribeComponents(found) + ")" : ""));
             }
             catch (Exception ex)
             {
-                BetterMan.BetterManPlugin.BetterManLogger.LogWarning("Could not look up hair prefab '" + name + "': " + ex.Message);
+                BetterManPlugin.BetterManLogger.LogWarning("Could not look up hair prefab '" + name + "': " + ex.Message);
             }
         }
 

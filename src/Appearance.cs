@@ -218,7 +218,7 @@ namespace BetterMan
                 {
                     _reportedApplied = true;
                     BetterManPlugin.BetterManLogger.LogDebug(
-                        "applied the configured skin tone (" + (overridden ? BetterManPlugin.SkinTone.Value : "default") + ").");
+                        "applied the configured skin tone (" + BetterManPlugin.SkinTone.Value + ").");
                 }
                 return true;
             }

@@ -35,7 +35,7 @@ public class BetterManPlugin : BaseUnityPlugin
  private FileSystemWatcher _watcher;
  private readonly object _reloadLock = new();
  private DateTime _lastConfigReloadTime;
- private const long RELOAD_DELAY = 10000000L; // 1 second in ticks
+ private const long RELOAD_DELAY = TimeSpan.TicksPerSecond;
 
  public static BetterManPlugin context;
 
@@ -109,8 +109,7 @@ public class BetterManPlugin : BaseUnityPlugin
  // Pieces are registered once the vanilla prefabs are available.
  PrefabManager.OnVanillaPrefabsAvailable += RegisterArmorStands;
 
- Assembly assembly = Assembly.GetExecutingAssembly();
- _harmony.PatchAll(assembly);
+ _harmony.PatchAll(Assembly.GetExecutingAssembly());
  SetupWatcher();
 
  Config.Save();
@@ -197,7 +196,7 @@ public class BetterManPlugin : BaseUnityPlugin
  string content = File.ReadAllText(ConfigFileFullPath);
  if (string.IsNullOrEmpty(content)) return;
 
- string[] lines = content.Split(new[] { '\n' });
+ string[] lines = content.Split('\n');
  List<string> cleaned = new List<string>();
  bool lastLineWasComment = false;
  int orphanCount = 0;

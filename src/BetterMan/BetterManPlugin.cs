@@ -390,7 +390,6 @@ public class BetterManPlugin : BaseUnityPlugin
  if (wooden)
  {
  // The appearance component would reapply the configured skin tone over the wooden material.
- {
  BetterManArmorStandAppearance skinPoseComponent = prefab.GetComponent<BetterManArmorStandAppearance>();
  if (skinPoseComponent != null)
  {
@@ -398,12 +397,11 @@ public class BetterManPlugin : BaseUnityPlugin
  BetterManLogger.LogDebug($"{prefabName}: removed the inherited appearance component so the wooden stand stays wood.");
  }
  }
- }
  else
  {
  ApplyAppearance(prefab);
  }
- {
+
  PieceConfig pieceConfig = new PieceConfig
  {
  Name = nameToken,
@@ -427,7 +425,7 @@ public class BetterManPlugin : BaseUnityPlugin
 
  // Rendered after the piece is added, so the icon reflects the prefab's final look.
  RenderIcon(prefab);
- } BetterManLogger.LogDebug($"Added {prefabName} to the Hammer.");
+ BetterManLogger.LogDebug($"Added {prefabName} to the Hammer.");
  }
 
  private static void RenderIcon(GameObject prefab)
@@ -496,7 +494,6 @@ public class BetterManPlugin : BaseUnityPlugin
  if (bodyMaterial == null) return;
 
  Transform bodyTransform = prefab.transform.Find("Player Pose")?.Find("Visual")?.Find("body");
- {
   if (bodyTransform == null)
   {
   BetterManLogger.LogWarning($"{prefab.name}: no 'Player Pose/Visual/body'. Child objects are: {DescribeChildren(prefab)}");
@@ -512,7 +509,6 @@ public class BetterManPlugin : BaseUnityPlugin
 
  renderer.sharedMaterial = bodyMaterial;
  BetterManLogger.LogDebug($"{prefab.name}: applied the {(wooden ? "wooden" : "skin")} body material.");
- }
  }
  catch (Exception exception)
  {
@@ -577,7 +573,8 @@ public class BetterManPlugin : BaseUnityPlugin
  foreach (Texture2D texture in Resources.FindObjectsOfTypeAll<Texture2D>())
  {
  if (texture != null && texture.name == name) return texture;
- } return null;
+ }
+ return null;
  }
 
  // Lists a game object's children, so a failed lookup reports what is actually there.

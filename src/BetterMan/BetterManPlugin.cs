@@ -416,8 +416,8 @@ public class BetterManPlugin : BaseUnityPlugin
  pieceConfig.AddRequirement(new RequirementConfig("IronNails", 4, 0, true));
  pieceConfig.AddRequirement(new RequirementConfig("LeatherScraps", 2, 0, true));
 
- CustomPiece pieceArmorStands = new CustomPiece(prefab, fixReference: cloned, pieceConfig);
- if (!PieceManager.Instance.AddPiece(pieceArmorStands))
+ CustomPiece customPiece = new CustomPiece(prefab, fixReference: cloned, pieceConfig);
+ if (!PieceManager.Instance.AddPiece(customPiece))
  {
  BetterManLogger.LogError($"Jotunn rejected the piece for '{prefabName}'.");
  return;
